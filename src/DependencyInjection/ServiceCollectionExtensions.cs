@@ -1,0 +1,41 @@
+using CacheManager.Core;
+using Microsoft.Extensions.Configuration;
+using System;
+using System.Linq;
+
+namespace Microsoft.Extensions.DependencyInjection
+{
+    public static class ServiceCollectionExtensions
+    {
+        /// <summary>
+        /// Answers from configuration only; registered services are not inspected, so a cache added
+        /// in code is not reported.
+        /// </summary>
+        public static bool HasCache(this IServiceCollection services, string typeName)
+        {
+            return services.GetConfigRoot().HasCache(typeName);
+        }
+
+        static bool HasCache(this IConfiguration configuration, string typeName)
+        {
+            // Without a "cacheManagers" section there is nothing to match, so false comes back
+            // before the configurations are parsed.
+            var members = configuration.GetSection("cacheManagers");
+            if (members.Exists())
+            {
+                var configurations = configuration.GetCacheConfigurations();
+                var result = configurations.ToList();
+                // Names are compared case-insensitively, so "Redis" matches a configured "redis".
+                return configurations != null && configurations.Any(item => item.Name.Equals(typeName, StringComparison.OrdinalIgnoreCase));
+            }
+
+            return false;
+        }
+
+        static bool HasCacheManager(this IConfiguration configuration)
+        {
+            var members = configuration.GetSection("cacheManagers");
+            return members.Exists();
+        }
+    }
+}
