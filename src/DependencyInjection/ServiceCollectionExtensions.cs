@@ -1,5 +1,6 @@
 using CacheManager.Core;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Hosting;
 using System;
 using System.Linq;
 
@@ -30,6 +31,15 @@ namespace Microsoft.Extensions.DependencyInjection
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// The configuration that the host builder put into the services with its HostBuilderContext.
+        /// </summary>
+        static IConfigurationRoot GetConfigRoot(this IServiceCollection services)
+        {
+            var context = services.FirstOrDefault(item => item.ServiceType == typeof(HostBuilderContext))?.ImplementationInstance as HostBuilderContext;
+            return context?.Configuration as IConfigurationRoot;
         }
 
         static bool HasCacheManager(this IConfiguration configuration)

@@ -1,0 +1,8 @@
+namespace VelraTro.Caching
+{
+    public enum CacheType
+    {
+        Cache,
+        Token
+    }
+}

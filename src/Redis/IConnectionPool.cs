@@ -1,0 +1,7 @@
+namespace VelraTro.Redis
+{
+    public interface IConnectionPool
+    {
+        string InstanceName(string name);
+    }
+}
