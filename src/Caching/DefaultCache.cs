@@ -34,7 +34,7 @@ namespace Microsoft.Extensions.Caching
             _connection = service.GetService<IConnectionPool>();
             _environmentName = service.GetService<IWebHostEnvironment>()?.EnvironmentName?.ToLower();
 
-            if (!string.IsNullOrWhiteSpace(_environmentName))
+            if (string.IsNullOrWhiteSpace(_environmentName))
             {
                 _environmentName = string.Empty;
             }
@@ -388,10 +388,10 @@ namespace Microsoft.Extensions.Caching
                 region = region.Remove(0, pre.Length).Trim('.', ':');
             }
 
-            // The environment part is prepended with no separator, then prefix and region are
-            // joined by ":". With prefix "inst" and region "users" the result ends in
-            // "inst:users". With no region the trailing ":" is trimmed, leaving just the prefix.
-            return string.Concat(_environmentName, "", pre, ":", region).Trim(':');
+            // Environment, prefix and region are joined by ":". With prefix "inst" and region
+            // "users" the result ends in "inst:users". With no environment the leading ":" and
+            // with no region the trailing ":" is trimmed, leaving just the prefix.
+            return string.Concat(_environmentName, ":", pre, ":", region).Trim(':');
         }
     }
 }

@@ -181,6 +181,15 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void RegionsBeginWithTheHostsEnvironment()
+        {
+            using var app = Build("Staging");
+            app.Services.GetRequiredService<DefaultCache>().Store("a", "one", CacheType.Cache, "users", ExpirationMode.Default, TimeSpan.Zero);
+
+            Assert.Equal("one", app.Services.GetRequiredService<ICacheManager<object>>().Get("a", "staging:shop:users"));
+        }
+
+        [Fact]
         public void HasCacheAnswersFromTheCacheManagersList()
         {
             var builder = WebApplication.CreateBuilder();
