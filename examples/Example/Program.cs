@@ -1,0 +1,30 @@
+using CacheManager.Core;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Caching;
+using Microsoft.Extensions.DependencyInjection;
+using System;
+using VelraTro.Caching;
+using VelraTro.Redis;
+
+var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+builder.Services.AddMemoryCache();
+builder.Services.AddSingleton<IConnectionPool, ConnectionPool>();
+builder.Services.AddSingleton(typeof(ICacheManager<>), typeof(MemoryCacheManager<>));
+builder.Services.AddSingleton<DefaultCache>();
+Console.WriteLine($"HasCache(redis): {builder.Services.HasCache("redis")}");
+Console.WriteLine($"HasCache(memcached): {builder.Services.HasCache("memcached")}");
+
+using var app = builder.Build();
+var cache = app.Services.GetRequiredService<DefaultCache>();
+Console.WriteLine($"Store user:1: {cache.Store("user:1", "Ann", CacheType.Cache, "users", ExpirationMode.Sliding, TimeSpan.FromMinutes(20))}");
+Console.WriteLine($"Store visits: {cache.Store("visits", 42, CacheType.Cache, null, ExpirationMode.Default, TimeSpan.Zero)}");
+Console.WriteLine($"Store session: {cache.Store("session", "abc", CacheType.Token, null, ExpirationMode.Absolute, TimeSpan.FromHours(1))}");
+Console.WriteLine($"Retrieve user:1: {cache.Retrieve<string>("user:1", CacheType.Cache, "users")}");
+Console.WriteLine($"Retrieve visits: {cache.Retrieve<int>("visits", CacheType.Cache, null)}");
+Console.WriteLine($"Exist session (Token): {cache.Exist("session", CacheType.Token, null)}");
+Console.WriteLine($"Exist session (Cache): {cache.Exist("session", CacheType.Cache, null)}");
+cache.Expire("visits", CacheType.Cache, null, ExpirationMode.Absolute, TimeSpan.FromMinutes(5));
+Console.WriteLine("Expire visits: in 5 minutes");
+Console.WriteLine($"Remove session: {cache.Remove("session", CacheType.Token, null)}");
+cache.Flush(CacheType.Cache, "users");
+Console.WriteLine($"Flush users, Exist user:1: {cache.Exist("user:1", CacheType.Cache, "users")}");
