@@ -382,8 +382,10 @@ namespace Microsoft.Extensions.Caching
             region = region?.Trim('.', ':');
             pre = pre?.Trim('.', ':');
             // A region that already starts with the prefix has it removed, so the prefix is not
-            // applied twice: with prefix "inst" and region "inst:users", region becomes "users".
-            if (!string.IsNullOrWhiteSpace(pre) && !string.IsNullOrWhiteSpace(region) && region.StartsWith(pre, StringComparison.OrdinalIgnoreCase))
+            // applied twice: with prefix "inst" and region "inst:users", region becomes "users";
+            // "instances" is left whole, as no separator follows the prefix.
+            if (!string.IsNullOrWhiteSpace(pre) && !string.IsNullOrWhiteSpace(region) && region.StartsWith(pre, StringComparison.OrdinalIgnoreCase)
+                && (region.Length == pre.Length || region[pre.Length] == '.' || region[pre.Length] == ':'))
             {
                 region = region.Remove(0, pre.Length).Trim('.', ':');
             }
