@@ -154,10 +154,9 @@ namespace Microsoft.Extensions.Caching
             {
                 // The manager must match TValue; a value stored under another type's manager is
                 // not found through this one.
-                var res = string.IsNullOrWhiteSpace(region)
+                return string.IsNullOrWhiteSpace(region)
                     ? GetCacheManager<TValue>().Get(key)
                     : GetCacheManager<TValue>().Get(key, region);
-                return res;
             }
             catch (Exception ex)
             {
@@ -232,7 +231,6 @@ namespace Microsoft.Extensions.Caching
                 // applies; other modes wrap it in a CacheItem carrying the given mode and timeout.
                 if (mode == ExpirationMode.Default)
                 {
-                    var item = default(TValue);
                     if (string.IsNullOrWhiteSpace(region))
                     {
                         if (cm.Exists(key))
@@ -240,28 +238,27 @@ namespace Microsoft.Extensions.Caching
                             // TryGetOrAdd never overwrites, so an existing key is removed first;
                             // if that removal fails, the store reports false and the old value
                             // stays.
-                            result = cm.Remove(key) ? cm.TryGetOrAdd(key, _ => value, out item) : false;
+                            result = cm.Remove(key) ? cm.TryGetOrAdd(key, _ => value, out _) : false;
                         }
                         else
                         {
-                            result = cm.TryGetOrAdd(key, _ => value, out item);
+                            result = cm.TryGetOrAdd(key, _ => value, out _);
                         }
                     }
                     else
                     {
                         if (cm.Exists(key, region))
                         {
-                            result = cm.Remove(key, region) ? cm.TryGetOrAdd(key, region, (_, _) => value, out item) : false;
+                            result = cm.Remove(key, region) ? cm.TryGetOrAdd(key, region, (_, _) => value, out _) : false;
                         }
                         else
                         {
-                            result = cm.TryGetOrAdd(key, region, (_, _) => value, out item);
+                            result = cm.TryGetOrAdd(key, region, (_, _) => value, out _);
                         }
                     }
                 }
                 else
                 {
-                    CacheItem<TValue> item = null;
                     if (string.IsNullOrWhiteSpace(region))
                     {
                         // The CacheItem is built outside the lambda so the same item, with its
@@ -269,11 +266,11 @@ namespace Microsoft.Extensions.Caching
                         var cacheItem = new CacheItem<TValue>(key, value, mode, expiration);
                         if (cm.Exists(key))
                         {
-                            result = cm.Remove(key) ? cm.TryGetOrAdd(key, _ => cacheItem, out item) : false;
+                            result = cm.Remove(key) ? cm.TryGetOrAdd(key, _ => cacheItem, out _) : false;
                         }
                         else
                         {
-                            result = cm.TryGetOrAdd(key, _ => cacheItem, out item);
+                            result = cm.TryGetOrAdd(key, _ => cacheItem, out _);
                         }
                     }
                     else
@@ -281,11 +278,11 @@ namespace Microsoft.Extensions.Caching
                         var cacheItem = new CacheItem<TValue>(key, region, value, mode, expiration);
                         if (cm.Exists(key, region))
                         {
-                            result = cm.Remove(key, region) ? cm.TryGetOrAdd(key, region, (_, _) => cacheItem, out item) : false;
+                            result = cm.Remove(key, region) ? cm.TryGetOrAdd(key, region, (_, _) => cacheItem, out _) : false;
                         }
                         else
                         {
-                            result = cm.TryGetOrAdd(key, region, (_, _) => cacheItem, out item);
+                            result = cm.TryGetOrAdd(key, region, (_, _) => cacheItem, out _);
                         }
                     }
                 }
@@ -349,16 +346,12 @@ namespace Microsoft.Extensions.Caching
         {
             if (_cacheManagers != null)
             {
-                IDisposable disposable = null;
                 foreach (var kvp in _cacheManagers.Items)
                 {
-                    disposable = kvp.Value as IDisposable;
-                    if (disposable != null)
+                    if (kvp.Value is IDisposable disposable)
                     {
                         disposable.Dispose();
                     }
-
-                    disposable = null;
                 }
 
                 _cacheManagers.Clear();
