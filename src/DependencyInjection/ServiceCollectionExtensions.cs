@@ -25,7 +25,6 @@ namespace Microsoft.Extensions.DependencyInjection
             if (members.Exists())
             {
                 var configurations = configuration.GetCacheConfigurations();
-                var result = configurations.ToList();
                 // Names are compared case-insensitively, so "Redis" matches a configured "redis".
                 return configurations != null && configurations.Any(item => item.Name.Equals(typeName, StringComparison.OrdinalIgnoreCase));
             }
